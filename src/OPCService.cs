@@ -82,13 +82,13 @@ namespace JALMENO.MCP.Service.Beckhoff
 
         public override object[] ReadMultibleVars(string[] itemNames)
         {
-            throw new NotImplementedException("【" + Name + "】未实现该方法");
+            return itemNames.Select(Read).ToArray();
 
         }
 
         public override bool WriteMultibleVars(Dictionary<string, object> keyValues)
         {
-            throw new NotImplementedException("【" + Name + "】未实现该方法");
+            return keyValues.Aggregate(true, (result, pair) => Write(pair.Key, pair.Value) && result);
         }
     }
 }

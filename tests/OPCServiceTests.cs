@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using JALMENO.AdsOPC;
@@ -86,6 +87,17 @@ public class OPCServiceTests
 
         var ex = Assert.Throws<Exception>(() => service.Read("Missing"));
         Assert.Equal("【svc】未能找到名称为'Missing'的OPC项", ex.Message);
+        service.Release();
+    }
+
+    [Fact]
+    public void MultibleVars_AreWrittenAndReadBackInOrder()
+    {
+        var service = StartService("5.5.5.5.1.1", new ConcurrentQueue<string>());
+        var values = new Dictionary<string, object> { { "Counter", 9 }, { "CounterRead", 1 }, { "Values", new[] { "4", "5", "6" } } };
+
+        Assert.False(service.WriteMultibleVars(values));
+        Assert.Equal(new object[] { new short[] { 4, 5, 6 }, (short)9, (short)9 }, service.ReadMultibleVars(new[] { "Values", "Counter", "CounterRead" }));
         service.Release();
     }
 
