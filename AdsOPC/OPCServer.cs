@@ -66,8 +66,9 @@ namespace JALMENO.AdsOPC
             var cancel = this.cancel = new CancellationTokenSource();
             this.pollThread = new Thread(() =>
             {
-                while (!cancel.Token.WaitHandle.WaitOne(this.updateRate))
+                while (!cancel.IsCancellationRequested)
                 {
+                    cancel.Token.WaitHandle.WaitOne(this.updateRate);
                     Poll();
                 }
             });
@@ -134,7 +135,8 @@ namespace JALMENO.AdsOPC
         }
 
         /// <summary>
-        /// Ends monitoring, once a running poll has finished; the connection stays open.
+        /// Ends monitoring after one last poll, so that no change made before Stop is missed; the
+        /// connection stays open.
         /// </summary>
         public void Stop()
         {
