@@ -63,12 +63,12 @@ namespace JALMENO.AdsOPC
             this.lastStates.Clear();
             Poll();
 
-            var cancel = this.cancel = new CancellationTokenSource();
+            this.cancel = new CancellationTokenSource();
             this.pollThread = new Thread(() =>
             {
-                while (!cancel.IsCancellationRequested)
+                while (!this.cancel.IsCancellationRequested)
                 {
-                    cancel.Token.WaitHandle.WaitOne(this.updateRate);
+                    this.cancel.Token.WaitHandle.WaitOne(this.updateRate);
                     Poll();
                 }
             });
