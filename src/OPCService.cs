@@ -13,13 +13,13 @@ namespace JALMENO.MCP.Service.Beckhoff
     /// </summary>
     public class OPCService : AbstractService
     {
-        private JALMENO.AdsOPC.OPCServer opcServer;
+        private OPCServer opcServer;
 
         public override void Initialize(string file)
         {
             try
             {
-                var config = new Config.Configuration(file, Name);
+                var config = new Configuration(file, Name);
 
                 // Initialize must run before Start, Read or Write, since each of those uses
                 // opcServer without a null check.

@@ -11,7 +11,7 @@ namespace JALMENO.MCP.Service.Beckhoff.Config
     /// </summary>
     public class AddressParser
     {
-        public static JALMENO.AdsOPC.OpcItem Parse(string opcAddress, string structType)
+        public static OpcItem Parse(string opcAddress, string structType)
         {
             OpcItem item = new OpcItem();
 
