@@ -41,7 +41,7 @@ namespace JALMENO.MCP.Service.Beckhoff.Config
             {
                 // NetId is required; a missing attribute throws NullReferenceException rather than
                 // a descriptive error.
-                this.NetId = serverNode.Attributes["NetId"].Value.ToString();
+                this.NetId = serverNode.Attributes["NetId"].Value;
                 // When Port is absent it defaults to 851.
                 this.Port = serverNode.Attributes["Port"] == null ? 851 : Convert.ToInt32(serverNode.Attributes["Port"].Value);
 
@@ -66,7 +66,7 @@ namespace JALMENO.MCP.Service.Beckhoff.Config
                     var opcAddress = itemNode.Attributes["OPCItemName"].Value;
                     try
                     {
-                        string structType = itemNode.Attributes["StructType"] == null ? string.Empty : itemNode.Attributes["StructType"].Value.ToString();
+                        string structType = itemNode.Attributes["StructType"] == null ? string.Empty : itemNode.Attributes["StructType"].Value;
                         OpcItem plcItem = AddressParser.Parse(opcAddress, structType);
                         plcItem.ItemName = itemNode.Attributes["ItemName"].Value;
                         // Any ItemType other than "RW", compared case-insensitively, becomes READ,
